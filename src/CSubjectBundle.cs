@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class CSubjectBundle : MonoBehaviour {
+	public int mSubjectId;
+	public string mSubjectName;
+}
