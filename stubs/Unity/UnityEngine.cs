@@ -193,7 +193,8 @@ namespace UnityEngine {
 	}
 
 	public static class SystemInfo {
-		public static string deviceUniqueIdentifier => System.Environment.MachineName;
+		// stable for this machine; stand-in setter: a test can be a new device
+		public static string deviceUniqueIdentifier { get; set; } = System.Environment.MachineName;
 	}
 
 	public static class Debug {
