@@ -99,7 +99,7 @@ public class GalleryTests : ElabTest {
 	public void ModelIsDownloadedUnzippedAndOpened() {
 		Boot();
 		string screen = Do("click Start", "click Biology (Free models!)", "click Brain (Free!)", "show");
-		string cache = elab.BASEPATH + "/" + CTools.MD5("http://api.digiapp.example/models/Brain.zip");
+		string cache = elab.BASEPATH + "/9d846010e7d93703861568cddbec145b"; // md5 of the model's url
 		Assert.Contains("service: POST /digi/digi_activity.php model_id=2&digi_id=" + elab.mDigiId + "&os_type=1", Log);
 		Assert.Contains("service: GET /models/Brain.zip", Log);
 		Assert.True(File.Exists(cache + "/Brain.tub"));

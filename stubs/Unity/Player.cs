@@ -87,7 +87,8 @@ public static class Player {
 				while (time < end && !Quitting) Frame();
 				return string.Empty;
 			case "show":
-				while ((routines.Count > 0 || invokes.Count > 0) && !Quitting) Frame();
+				float limit = time + 60;
+				while ((routines.Count > 0 || invokes.Count > 0) && time < limit && !Quitting) Frame();
 				return Screen();
 			default:
 				return "Commands: click TEXT, key Escape, wait S, show\n";
