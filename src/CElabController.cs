@@ -546,6 +546,7 @@ public class CElabController : MonoBehaviour {
         HideModelsPanel();
 
 		Debug.LogError("NEED DOWNLOAD: " + needDownload);
+		_downloadCancelled = false;
 		if (needDownload) {
 			MsgBoxController.OnClicked_Cancel += HandleOnClicked_Cancel;
 			MsgBoxController.Instance.DisplayMessageBox("Downloading model...", 0.0f, dynamicProgress:true);

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -87,10 +88,13 @@ public class GalleryTests : ElabTest {
 	}
 
 	[Fact]
-	public void SubjectWithNoModelsSaysSo() {
+	public void SubjectWithNoModelsOrUnknownStaysOnTheSubjects() {
 		Boot();
 		string screen = Do("click Start", "click Physics", "show");
 		Assert.Contains("[Error] No models found for this subject!", Log);
+		typeof(CElabController).GetMethod("SubjectClickHandler", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(elab, new object[] { 99 });
+		screen = Do("show");
+		Assert.Contains("[Error] Unknown subject!", Log);
 		Assert.Contains("SubjectsPanel <SubjectsPanelShow>", screen);
 		Assert.Contains("ModelsPanel <ModelsPanelHide>", screen);
 	}
@@ -122,7 +126,7 @@ public class GalleryTests : ElabTest {
 	[Fact]
 	public void CancelStopsTheDownload() {
 		Boot();
-		Do("click Start", "click Chemistry", "show");
+		Do("click Start", "click Chemistry", "show", "click Atom (Free!)", "show", "click Gallery", "click Chemistry", "show");
 		// a network that never answers holds the download
 		TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
 		silent.Start();
@@ -132,10 +136,12 @@ public class GalleryTests : ElabTest {
 		try { screen = Do("click Water molecule", "wait 2", "click Cancel", "show"); }
 		finally { WebRequest.DefaultWebProxy = proxy; silent.Stop(); }
 		Assert.Contains("Cancelled: True", Log);
-		Assert.Null(GUIController.ProjectAssetBundle);
+		Assert.DoesNotContain("OnClicked_GalleryItem (Water)", Log);
 		Assert.DoesNotContain("PanelsCanvas", screen);
 		Assert.DoesNotContain("MessageBox", screen);
 		Assert.Contains("ModelsPanel <ModelsPanelShow>", screen);
+		// a model in the cache still opens after a cancelled download
+		Assert.Contains("PanelsCanvas", Do("click Atom (Free!)", "show"));
 	}
 
 	[Fact]
