@@ -35,7 +35,6 @@ public abstract class ElabTest : IDisposable {
 				if (typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, null);
 		UM_InAppPurchaseManager.PaysForTest = false;
 		GUIController.ProjectAssetBundle = null;
-		GUIController.InteractivityLocked = false;
 		Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
 		SystemInfo.deviceUniqueIdentifier = Guid.NewGuid().ToString();
 		string dir = Directory.CreateTempSubdirectory("elab").FullName;
