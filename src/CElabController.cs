@@ -578,9 +578,9 @@ public class CElabController : MonoBehaviour {
 		{
 			System.IO.Directory.CreateDirectory(exportLocation);
 		}
-		zipfilepath = DownloadZipfileEx(url);
 		_downloadCompleted = false;
 		_downloadCancelled = false;
+		zipfilepath = DownloadZipfileEx(url);
 		while (!_downloadCompleted) {
 			yield return new WaitForSeconds(1.0f);
 		}
@@ -592,11 +592,12 @@ public class CElabController : MonoBehaviour {
 		yield return null;
 	}
 
-	// starts the asynchronous zip download, returns the local zip path
+	// starts the asynchronous zip download, returns the local zip path; a start that fails counts as cancelled
 	private string DownloadZipfileEx(string url) {
-		string zippath = Application.temporaryCachePath + url.Substring(url.LastIndexOf("/"));
-		Debug.LogError("zippath made: " + zippath);
+		string zippath = null;
 		try {
+			zippath = Application.temporaryCachePath + url.Substring(url.LastIndexOf("/"));
+			Debug.LogError("zippath made: " + zippath);
 			client = new System.Net.WebClient();
 			client.DownloadProgressChanged += HandleDownloadProgressChanged;
 			client.DownloadFileCompleted += HandleDownloadFileCompleted;
@@ -607,6 +608,8 @@ public class CElabController : MonoBehaviour {
 		catch (System.Exception e) {
 			Debug.LogException(e);
 			if (client != null) { client.Dispose(); client = null; }
+			_downloadCancelled = true;
+			_downloadCompleted = true;
 		}
 
 		return zippath;

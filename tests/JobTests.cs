@@ -142,6 +142,16 @@ public class GalleryTests : ElabTest {
 		Assert.Contains("ModelsPanel <ModelsPanelShow>", screen);
 		// a model in the cache still opens after a cancelled download
 		Assert.Contains("PanelsCanvas", Do("click Atom (Free!)", "show"));
+		// an address that the download can't start with closes the box as a cancel does
+		Do("click Gallery", "click Chemistry", "show");
+		foreach (string url in new[] { "http://api digiapp.example/models/Water.zip", "" }) {
+			elab.ModelScrollContent.transform.GetChild(1).GetComponent<CModelBundle>().mUrl = url;
+			screen = Do("click Water molecule", "show");
+			Assert.DoesNotContain("MessageBox", screen);
+			Assert.Contains("ModelsPanel <ModelsPanelShow>", screen);
+		}
+		Assert.Contains("UriFormatException", Log);
+		Assert.Contains("ArgumentOutOfRangeException", Log);
 	}
 
 	[Fact]
